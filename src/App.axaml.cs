@@ -2,6 +2,7 @@ using System.Threading;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
 using MelvoBex.ViewModels;
 using MelvoBex.Views;
 
@@ -28,7 +29,8 @@ namespace MelvoBex
                 if (!isNew)
                 {
                     // Bereits laufende Instanz: einfach diese beenden
-                    desktop.Shutdown();
+                    // Posted, because a Shutdown before the main loop runs makes the loop throw.
+                    Dispatcher.UIThread.Post(() => desktop.Shutdown());
                     return;
                 }
 

@@ -201,11 +201,10 @@ public sealed class HttpReceiveServer : IDisposable
         }
 
         Directory.CreateDirectory(targetRoot);
-        // The temporary ZIP sits inside the target root and starts with a dot. Its name uses the
-        // second-resolution time plus the process id, so two uploads in the same second would
-        // share the name.
+        // The temporary ZIP sits inside the target root and starts with a dot. Its name carries a
+        // fresh GUID, so uploads served side by side never share it.
         var tmpZip = Path.Combine(targetRoot,
-            $".upload_{DateTime.Now:yyyyMMdd_HHmmss}_{Environment.ProcessId}.zip");
+            $".upload_{DateTime.Now:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}.zip");
 
         try
         {
@@ -225,6 +224,7 @@ public sealed class HttpReceiveServer : IDisposable
             var names = zip.Entries.Select(e => e.FullName).ToList();
             if (names.Count == 0)
             {
+                _onTransferProgress?.Invoke(-1, "");
                 await HttpResponse.WriteJsonAsync(stream, 400,
                     new { ok = false, error = "ZIP leer" });
                 return;
@@ -240,6 +240,7 @@ public sealed class HttpReceiveServer : IDisposable
                 // written.
                 if (Path.IsPathRooted(norm) || norm.Split('/').Contains(".."))
                 {
+                    _onTransferProgress?.Invoke(-1, "");
                     await HttpResponse.WriteJsonAsync(stream, 400,
                         new { ok = false, error = "ungültiger ZIP-Pfad" });
                     return;
@@ -264,8 +265,8 @@ public sealed class HttpReceiveServer : IDisposable
                 Conflicts = conflicts,
             };
             _onReceived?.Invoke(record);
-            // A progress value of -1 ends the progress display. It is sent on success and on both
-            // error paths.
+            // A progress value of -1 ends the progress display. It is sent on success, on both
+            // rejections above and on both error paths.
             _onTransferProgress?.Invoke(-1, "");
 
             await HttpResponse.WriteJsonAsync(stream, 200, new

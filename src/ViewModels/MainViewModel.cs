@@ -91,11 +91,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public MainViewModel()
     {
         _config = AppConfig.Load();
-        Alias = _config.Alias;
-        Pin = _config.Pin;
-        Port = _config.Port.ToString();
-        RootDir = _config.RootDir;
-        AutoStart = _config.AutoStart;
+        // The first assignment already runs ApplyConfigFromUi (OnAliasChanged → RefreshPairingQr),
+        // which copies the still empty fields into _config; so the loaded values are taken first.
+        var loaded = (_config.Alias, _config.Pin, _config.Port, _config.RootDir, _config.AutoStart);
+        Alias = loaded.Alias;
+        Pin = loaded.Pin;
+        Port = loaded.Port.ToString();
+        RootDir = loaded.RootDir;
+        AutoStart = loaded.AutoStart;
         // Applied explicitly, because assigning AutoStart fires OnAutoStartChanged only when the
         // value differs from false.
         AutostartHelper.SetEnabled(AutoStart);
@@ -234,10 +237,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             AppendLog(ex.Message);
-            StatusText = "Start fehlgeschlagen";
             // Tears down whatever part had already started, so a failed start leaves no
             // half-running listener.
             StopReceive();
+            StatusText = "Start fehlgeschlagen";
         }
     }
 

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
@@ -23,8 +24,8 @@ public partial class MainWindow : Window
     private const string MonoFontNames = "Cascadia Mono,Consolas,monospace";
 
     /// <summary>
-    /// Hand-built replacement for XAML loading. Every binding path below ("IsRunning", "Pin",
-    /// "StartCommand", …) resolves against the window's DataContext at run time, so renaming a
+    /// Hand-built replacement for XAML loading. Every binding path below ("IsReceiving", "Pin",
+    /// "StartReceiveCommand", …) resolves against the window's DataContext at run time, so renaming a
     /// view-model member breaks the binding silently instead of failing the build.
     /// </summary>
     private void InitializeComponent()
@@ -78,7 +79,7 @@ public partial class MainWindow : Window
 
     private Control BuildHeader()
     {
-        // Sits in the Auto column of the header grid. It is visible only while IsRunning is true,
+        // Sits in the Auto column of the header grid. It is visible only while IsReceiving is true,
         // so the title column then narrows by the badge width.
         var badge = new Border
         {
@@ -86,7 +87,7 @@ public partial class MainWindow : Window
             Padding = new Thickness(14, 8),
             Background = Resource("NdAccent"),
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("IsRunning"),
+            [!Visual.IsVisibleProperty] = new Binding("IsReceiving"),
             Child = new TextBlock
             {
                 Text = "Empfang aktiv",
@@ -188,11 +189,11 @@ public partial class MainWindow : Window
         });
         pinPortGrid.Children.Add(portPanel);
 
-        var startButton = CommandButton("Empfang starten", "StartCommand", "primary");
+        var startButton = CommandButton("Empfang starten", "StartReceiveCommand", "primary");
         // "!" negates the bound value, so Start is enabled exactly when Stop is disabled.
-        startButton[!InputElement.IsEnabledProperty] = new Binding("!IsRunning");
-        var stopButton = CommandButton("Stoppen", "StopCommand", "secondary");
-        stopButton[!InputElement.IsEnabledProperty] = new Binding("IsRunning");
+        startButton[!InputElement.IsEnabledProperty] = new Binding("!IsReceiving");
+        var stopButton = CommandButton("Stoppen", "StopReceiveCommand", "secondary");
+        stopButton[!InputElement.IsEnabledProperty] = new Binding("IsReceiving");
 
         var connectionCard = new Border
         {
@@ -206,13 +207,13 @@ public partial class MainWindow : Window
                     MutedText("PC-Name (Alias für die App)", 12),
                     new TextBox
                     {
-                        [!TextBox.TextProperty] = new Binding("PcName"),
+                        [!TextBox.TextProperty] = new Binding("Alias"),
                         PlaceholderText = "z. B. Büro-PC",
                     },
                     pinPortGrid,
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("AddressesText"),
+                        [!TextBlock.TextProperty] = new Binding("IpText"),
                         FontFamily = new FontFamily(MonoFontNames),
                         FontSize = 12,
                         Foreground = Resource("NdMuted"),
@@ -248,13 +249,13 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Top,
             Child = new Image
             {
-                [!Image.SourceProperty] = new Binding("QrImage"),
+                [!Image.SourceProperty] = new Binding("PairingQr"),
                 Stretch = Stretch.Uniform,
-                [!Visual.IsVisibleProperty] = new Binding("HasQrImage"),
+                [!Visual.IsVisibleProperty] = new Binding("HasPairingQr"),
             },
         };
 
-        var refreshQrButton = CommandButton("QR aktualisieren", "RefreshQrCommand", "secondary");
+        var refreshQrButton = CommandButton("QR aktualisieren", "RefreshPairingQrCommand", "secondary");
         refreshQrButton.HorizontalAlignment = HorizontalAlignment.Left;
 
         var pairingText = new StackPanel
@@ -292,8 +293,8 @@ public partial class MainWindow : Window
 
         // Stammordner
         var folderRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        folderRow.Children.Add(new TextBox { [!TextBox.TextProperty] = new Binding("RootFolder") });
-        var chooseButton = CommandButton("Wählen…", "ChooseFolderCommand", "secondary");
+        folderRow.Children.Add(new TextBox { [!TextBox.TextProperty] = new Binding("RootDir") });
+        var chooseButton = CommandButton("Wählen…", "BrowseRootFolderCommand", "secondary");
         Grid.SetColumn(chooseButton, 1);
         chooseButton.Margin = new Thickness(8, 0, 0, 0);
         folderRow.Children.Add(chooseButton);
@@ -317,14 +318,14 @@ public partial class MainWindow : Window
                     folderRow,
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("FolderInfo"),
+                        [!TextBlock.TextProperty] = new Binding("ArchiveDirDisplay"),
                         Foreground = Resource("NdMuted"),
                         FontSize = 12,
                         TextWrapping = TextWrapping.Wrap,
                     },
                     new CheckBox
                     {
-                        [!ToggleButton.IsCheckedProperty] = new Binding("StartWithWindows"),
+                        [!ToggleButton.IsCheckedProperty] = new Binding("AutoStart"),
                         Content = "Mit Windows starten",
                     },
                     new StackPanel
@@ -333,8 +334,8 @@ public partial class MainWindow : Window
                         Spacing = 8,
                         Children =
                         {
-                            CommandButton("Ordner neu einlesen", "RescanCommand", "secondary"),
-                            CommandButton("Selbsttest", "SelfTestCommand", "secondary"),
+                            CommandButton("Ordner neu einlesen", "RescanCatalogCommand", "secondary"),
+                            CommandButton("Selbsttest", "RunSelfTestCommand", "secondary"),
                         },
                     },
                 },
@@ -346,10 +347,10 @@ public partial class MainWindow : Window
         {
             Classes = { "card" },
             Padding = new Thickness(12),
-            [!Visual.IsVisibleProperty] = new Binding("HasNotice"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowToastBanner"),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("NoticeText"),
+                [!TextBlock.TextProperty] = new Binding("ToastBanner"),
                 FontWeight = FontWeight.SemiBold,
                 Foreground = Resource("NdAccent"),
                 TextWrapping = TextWrapping.Wrap,
@@ -372,7 +373,7 @@ public partial class MainWindow : Window
                     {
                         // TransferProgress is read as a percentage, because the bar below spans 0
                         // to 100.
-                        [!TextBlock.TextProperty] = new Binding("TransferText"),
+                        [!TextBlock.TextProperty] = new Binding("TransferStatus"),
                         FontWeight = FontWeight.SemiBold,
                     },
                     new ProgressBar
@@ -394,7 +395,7 @@ public partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         });
-        var openFolderButton = CommandButton("Ordner öffnen", "OpenFolderCommand", "secondary");
+        var openFolderButton = CommandButton("Ordner öffnen", "OpenReceiveRecordCommand", "secondary");
         Grid.SetColumn(openFolderButton, 1);
         openFolderButton.Margin = new Thickness(0, 0, 8, 0);
         historyHeader.Children.Add(openFolderButton);
@@ -404,8 +405,8 @@ public partial class MainWindow : Window
 
         var historyList = new ListBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("History"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedHistoryItem"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("ReceiveHistory"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedReceiveRecord"),
             Height = 140,
             ItemTemplate = new FuncDataTemplate<ReceiveRecord>((_, _) => BuildHistoryItem()),
         };
@@ -490,7 +491,7 @@ public partial class MainWindow : Window
     {
         // Both arrows get fixed width 40 so the month title between them keeps the same position
         // whichever label is longer.
-        var previousButton = CommandButton("‹", "PreviousMonthCommand", "secondary");
+        var previousButton = CommandButton("‹", "PrevMonthCommand", "secondary");
         previousButton.Width = 40;
         previousButton.FontSize = 18;
         var nextButton = CommandButton("›", "NextMonthCommand", "secondary");
@@ -506,7 +507,7 @@ public partial class MainWindow : Window
                 previousButton,
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("MonthTitle"),
+                    [!TextBlock.TextProperty] = new Binding("CalendarTitle"),
                     FontSize = 20,
                     FontWeight = FontWeight.Bold,
                     VerticalAlignment = VerticalAlignment.Center,
@@ -523,8 +524,8 @@ public partial class MainWindow : Window
             Spacing = 8,
             Children =
             {
-                CommandButton("Heute", "TodayCommand", "secondary"),
-                CommandButton("Aktualisieren", "RescanCommand", "secondary"),
+                CommandButton("Heute", "GotoTodayCommand", "secondary"),
+                CommandButton("Aktualisieren", "RescanCatalogCommand", "secondary"),
             },
         };
         Grid.SetColumn(calendarActions, 2);
@@ -543,7 +544,7 @@ public partial class MainWindow : Window
 
         var calendarInfo = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("CalendarInfo"),
+            [!TextBlock.TextProperty] = new Binding("CalendarStatus"),
             Margin = new Thickness(4, 0, 4, 8),
             Foreground = Resource("NdMuted"),
             TextWrapping = TextWrapping.Wrap,
@@ -566,7 +567,7 @@ public partial class MainWindow : Window
 
         var dayCells = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("DayCells"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("CalendarDays"),
             VerticalAlignment = VerticalAlignment.Top,
             ItemsPanel = new FuncTemplate<Panel?>(() => BuildDayCellsPanel()),
             ItemTemplate = new FuncDataTemplate<DayCellVm>((_, _) => BuildDayCell()),
@@ -589,7 +590,7 @@ public partial class MainWindow : Window
 
         var dayTitle = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("SelectedDayTitle"),
+            [!TextBlock.TextProperty] = new Binding("CalendarDayHeader"),
             FontWeight = FontWeight.SemiBold,
             FontSize = 15,
             Margin = new Thickness(4, 0, 4, 8),
@@ -599,8 +600,8 @@ public partial class MainWindow : Window
 
         var dayList = new ListBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("DayEntries"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedDayEntry"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("DayObjects"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedDayObject"),
             ItemTemplate = new FuncDataTemplate<ObjectEntry>((_, _) => BuildDayEntryItem()),
         };
         dayList.DoubleTapped += OnDayListDoubleTapped;
@@ -641,7 +642,7 @@ public partial class MainWindow : Window
         var searchRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*") };
         searchRow.Children.Add(new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("SearchText"),
+            [!TextBox.TextProperty] = new Binding("SearchQuery"),
             PlaceholderText = "Livesuche: Straße, Projekt, Anschluss…",
         });
 
@@ -660,8 +661,8 @@ public partial class MainWindow : Window
 
         var projectBox = new ComboBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Projects"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedProject"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("ProjectFilterOptions"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedProjectFilter"),
         };
         Grid.SetColumn(projectBox, 1);
         filterGrid.Children.Add(projectBox);
@@ -678,18 +679,18 @@ public partial class MainWindow : Window
 
         var connectionBox = new ComboBox
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Connections"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedConnection"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("AnschlussFilterOptions"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedAnschlussFilter"),
         };
         Grid.SetColumn(connectionBox, 4);
         filterGrid.Children.Add(connectionBox);
 
-        var clearButton = CommandButton("Filter leeren", "ClearFiltersCommand", "secondary");
+        var clearButton = CommandButton("Filter leeren", "ClearSearchFiltersCommand", "secondary");
         Grid.SetColumn(clearButton, 5);
         clearButton.Margin = new Thickness(8, 0, 0, 0);
         filterGrid.Children.Add(clearButton);
 
-        var refreshButton = CommandButton("Aktualisieren", "RescanCommand", "secondary");
+        var refreshButton = CommandButton("Aktualisieren", "RescanCatalogCommand", "secondary");
         Grid.SetColumn(refreshButton, 6);
         refreshButton.Margin = new Thickness(8, 0, 0, 0);
         filterGrid.Children.Add(refreshButton);
@@ -707,7 +708,7 @@ public partial class MainWindow : Window
                     filterGrid,
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("SearchSummary"),
+                        [!TextBlock.TextProperty] = new Binding("SearchStatus"),
                         Foreground = Resource("NdMuted"),
                     },
                 },
@@ -718,7 +719,7 @@ public partial class MainWindow : Window
         var resultList = new ListBox
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("SearchResults"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedSearchEntry"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedSearchHit"),
             ItemTemplate = new FuncDataTemplate<ObjectEntry>((_, _) => BuildSearchEntryItem()),
         };
         resultList.DoubleTapped += OnSearchListDoubleTapped;

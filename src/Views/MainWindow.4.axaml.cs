@@ -51,7 +51,7 @@ namespace MelvoBex.Views
                 FontWeight = FontWeight.SemiBold,
                 Foreground = Resource("NdAccent")
             };
-            badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("SourceBadge"));
             badge.Child = badgeText;
             dock.Children.Add(badge);
 
@@ -85,10 +85,10 @@ namespace MelvoBex.Views
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap
             };
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
-            // The detail line takes no space in the stack when HasDetail is false, so no gap of
+            detail.Bind(TextBlock.TextProperty, new Binding("AnschlussLine"));
+            // The detail line takes no space in the stack when HasAnschluss is false, so no gap of
             // the 6-pixel spacing is left for it.
-            detail.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+            detail.Bind(Visual.IsVisibleProperty, new Binding("HasAnschluss"));
             content.Children.Add(detail);
 
             // The star column lets a long folder path take the free width while the button keeps
@@ -100,7 +100,7 @@ namespace MelvoBex.Views
                 Foreground = Resource("NdMuted"),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            folderText.Bind(TextBlock.TextProperty, new Binding("FolderDisplay"));
+            folderText.Bind(TextBlock.TextProperty, new Binding("Path"));
             folderRow.Children.Add(folderText);
 
             var openFolderButton = new Button
@@ -111,17 +111,16 @@ namespace MelvoBex.Views
             };
             Grid.SetColumn(openFolderButton, 1);
             openFolderButton.Classes.Add("secondary");
-            // The card's data context is the entry, so the window-level command is reached through
-            // the element named "Root" in this window's name scope; a plain "OpenFolderCommand"
-            // path would look for it on the entry and bind nothing.
-            openFolderButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenFolderCommand")
+            // The card's data context is the entry, so the window-level command is read from the
+            // window's view model; a plain "OpenFolderPathCommand" path would look for it on the
+            // entry and bind nothing.
+            openFolderButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenFolderPathCommand")
             {
-                ElementName = "Root",
-                NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this))
+                Source = this
             });
             // The folder path travels as the command parameter, so one shared command can open the
             // folder of any card.
-            openFolderButton.Bind(Button.CommandParameterProperty, new Binding("FolderPath"));
+            openFolderButton.Bind(Button.CommandParameterProperty, new Binding("Path"));
             folderRow.Children.Add(openFolderButton);
             content.Children.Add(folderRow);
 
@@ -131,8 +130,8 @@ namespace MelvoBex.Views
                 Margin = new Thickness(0, 2, 0, 0)
             };
             // Hiding the whole row when there are no photos also hides both scroll buttons,
-            // whatever CanScrollPhotos says.
-            photoRow.Bind(Visual.IsVisibleProperty, new Binding("HasPhotos"));
+            // whatever NeedsPreviewScroll says.
+            photoRow.Bind(Visual.IsVisibleProperty, new Binding("HasPreviews"));
 
             var previousButton = new Button
             {
@@ -148,9 +147,9 @@ namespace MelvoBex.Views
             Grid.SetColumn(previousButton, 0);
             previousButton.Classes.Add("secondary");
             ToolTip.SetTip(previousButton, "Weitere Fotos");
-            // Both arrows share CanScrollPhotos, so they appear and disappear together.
-            previousButton.Bind(Visual.IsVisibleProperty, new Binding("CanScrollPhotos"));
-            previousButton.Bind(Button.CommandProperty, new Binding("PreviousPhotosCommand"));
+            // Both arrows share NeedsPreviewScroll, so they appear and disappear together.
+            previousButton.Bind(Visual.IsVisibleProperty, new Binding("NeedsPreviewScroll"));
+            previousButton.Bind(Button.CommandProperty, new Binding("PreviewPrevCommand"));
             photoRow.Children.Add(previousButton);
 
             var photos = new ItemsControl
@@ -159,7 +158,7 @@ namespace MelvoBex.Views
                 ItemTemplate = new FuncDataTemplate<PhotoPreview>((photo, _) => BuildPhotoPreviewItem(photo))
             };
             Grid.SetColumn(photos, 1);
-            photos.Bind(ItemsControl.ItemsSourceProperty, new Binding("PhotoPreviews"));
+            photos.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisiblePreviews"));
             photoRow.Children.Add(photos);
 
             var nextButton = new Button
@@ -176,8 +175,8 @@ namespace MelvoBex.Views
             Grid.SetColumn(nextButton, 2);
             nextButton.Classes.Add("secondary");
             ToolTip.SetTip(nextButton, "Weitere Fotos");
-            nextButton.Bind(Visual.IsVisibleProperty, new Binding("CanScrollPhotos"));
-            nextButton.Bind(Button.CommandProperty, new Binding("NextPhotosCommand"));
+            nextButton.Bind(Visual.IsVisibleProperty, new Binding("NeedsPreviewScroll"));
+            nextButton.Bind(Button.CommandProperty, new Binding("PreviewNextCommand"));
             photoRow.Children.Add(nextButton);
 
             content.Children.Add(photoRow);

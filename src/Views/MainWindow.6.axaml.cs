@@ -67,28 +67,23 @@ public partial class MainWindow : Window
     private static Panel BuildPhotoItemsPanel() =>
         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
 
-    private Control BuildPhotoPreviewItem(PhotoPreview photo)
+    private Control BuildPhotoPreviewItem(PhotoPreview photo) => new Button
     {
-        var button = new Button
+        Padding = new Thickness(0),
+        BorderThickness = new Thickness(0),
+        Background = Brushes.Transparent,
+        CommandParameter = photo.Path,
+        [!Button.CommandProperty] = new Binding("DataContext.OpenPhotoCommand") { Source = this },
+        Content = new Border
         {
-            Padding = new Thickness(0),
-            BorderThickness = new Thickness(0),
-            Background = Brushes.Transparent,
-            CommandParameter = photo.Path,
-            Content = new Border
-            {
-                Width = 48,
-                Height = 48,
-                CornerRadius = new CornerRadius(6),
-                ClipToBounds = true,
-                Background = Resource("NdBorder"),
-                Child = new Image { Source = photo.Thumb, Stretch = Stretch.UniformToFill },
-            },
-        };
-        ToolTip.SetTip(button, Path.GetFileName(photo.Path));
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenPhotoCommand") { Source = this });
-        return button;
-    }
+            Width = 48,
+            Height = 48,
+            CornerRadius = new CornerRadius(6),
+            ClipToBounds = true,
+            Background = Resource("NdBorder"),
+            Child = new Image { Source = photo.Thumb, Stretch = Stretch.UniformToFill },
+        },
+    };
 
     private static Control BuildHistoryItem() => new TextBlock
     {

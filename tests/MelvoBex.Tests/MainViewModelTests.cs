@@ -69,7 +69,7 @@ public sealed class MainViewModelTests
     {
         File.Delete(Path.Combine(Root, "data", "MelvoBex", "receive-history.json"));
         using var vm = StartViewModel(_root, _port);
-        var today = MelvoBex.Services.LocalCatalog.DateToYymmdd(DateTime.Today);
+        var today = LocalCatalog.DateToYymmdd(DateTime.Today);
 
         var upload = SendAsync(_port, "POST", "/taltetro-sync/v1/upload-day", Zip($"{today}_Bau/Hauptstr 5/a.png"),
             headers: $"X-TalteTro-Folder-Name: {today}_Bau");

@@ -40,8 +40,9 @@ public static class ThumbnailHelper
     public static Bitmap? LoadThumb(string? path, int maxEdge = 96)
     {
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
-        // The cache key includes the size, so one image is held once per requested edge length.
-        var key = path + "|" + maxEdge;
+        // The cache key includes the size, so one image is held once per requested edge length,
+        // and the file's write time, so a photo overwritten by a later upload is decoded anew.
+        var key = path + "|" + maxEdge + "|" + File.GetLastWriteTimeUtc(path).Ticks;
         if (Cache.TryGetValue(key, out var cached)) return cached;
 
         try

@@ -59,10 +59,13 @@ public static class ToastHelper
                 if (area is not null)
                 {
                     var margin = 24;
-                    // Example: a working area of 1920x1040 at 0,0 puts the toast at x = 1920 - 380
-                    // - 24 = 1516, y = 1040 - 84 - 24 = 932.
-                    var x = area.Value.X + area.Value.Width - (int)toast.Width - margin;
-                    var y = area.Value.Y + area.Value.Height - (int)toast.Height - margin;
+                    // The working area is in pixels while Width and Height are device-independent,
+                    // so the size is scaled by the owner's desktop scaling. Example: a working area
+                    // of 1920x1040 at 0,0 and 100 % puts the toast at x = 1920 - 380 - 24 = 1516,
+                    // y = 1040 - 84 - 24 = 932; at 150 % it takes 570x126 pixels.
+                    var scaling = owner?.DesktopScaling ?? 1;
+                    var x = area.Value.X + area.Value.Width - (int)(toast.Width * scaling) - margin;
+                    var y = area.Value.Y + area.Value.Height - (int)(toast.Height * scaling) - margin;
                     toast.Position = new PixelPoint(x, y);
                 }
                 else

@@ -195,6 +195,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     {
         try
         {
+            // A start while receiving (tray menu) restarts, as HttpReceiveServer.Start does;
+            // otherwise the running server would keep the port, out of StopReceive's reach.
+            StopReceive();
             ApplyConfigFromUi();
             _config.Save();
             // The target folders must exist before the server can file uploads into them.
@@ -421,11 +424,25 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
     partial void OnSelectedAnschlussFilterChanged(string value) => ScheduleLiveSearch();
 
-    partial void OnAliasChanged(string value) => RefreshPairingQr();
+    partial void OnAliasChanged(string value) => RefreshPairingQrWhileEditing();
 
-    partial void OnPinChanged(string value) => RefreshPairingQr();
+    partial void OnPinChanged(string value) => RefreshPairingQrWhileEditing();
 
-    partial void OnPortChanged(string value) => RefreshPairingQr();
+    partial void OnPortChanged(string value) => RefreshPairingQrWhileEditing();
+
+    /// <summary>
+    /// True while an edit of the alias, PIN or port refreshes the QR code. The typed text still
+    /// reaches the config, but ApplyConfigFromUi writes no normalized value back into the fields,
+    /// so a space, a cleared PIN or a cleared port stays as typed until the next command.
+    /// </summary>
+    private bool _editingField;
+
+    private void RefreshPairingQrWhileEditing()
+    {
+        _editingField = true;
+        try { RefreshPairingQr(); }
+        finally { _editingField = false; }
+    }
 
     partial void OnRootDirChanged(string value) => ArchiveDirDisplay = string.IsNullOrWhiteSpace(value) ? "" : "Archiv: " + Path.Combine(value.Trim(), "Archiv");
 
@@ -467,20 +484,22 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     /// Copies the UI fields into the config and writes the normalized values back. Empty alias
     /// becomes the machine name, an empty PIN gets a fresh one, and a port outside 1–65535 or not
     /// numeric falls back to 18765. For example, " 8080 " gives 8080, while "0" or "70000" give
-    /// 18765.
+    /// 18765. While the user edits the alias, PIN or port, nothing is written back.
     /// </summary>
     private void ApplyConfigFromUi()
     {
         _config.Alias = string.IsNullOrWhiteSpace(Alias) ? Environment.MachineName : Alias.Trim();
-        // Writing back re-enters through the On…Changed hooks and RefreshPairingQr only when the
-        // value actually changed. The second pass finds everything already normalized, so the
-        // recursion stops there.
-        Alias = _config.Alias;
+        // Writing back re-enters through the On…Changed hooks only when the value actually
+        // changed. That second pass writes nothing back, so the recursion stops there.
+        if (!_editingField)
+            Alias = _config.Alias;
         _config.Pin = string.IsNullOrWhiteSpace(Pin) ? AppConfig.NewPin() : Pin.Trim();
-        Pin = _config.Pin;
+        if (!_editingField)
+            Pin = _config.Pin;
         if (!int.TryParse(Port.Trim(), out var p) || p < 1 || p > 65535)
             p = 18765;
-        Port = p.ToString();
+        if (!_editingField)
+            Port = p.ToString();
         _config.Port = p;
         // A blank root field keeps the previously configured root rather than clearing it.
         var root = string.IsNullOrWhiteSpace(RootDir) ? _config.RootDir : RootDir.Trim();

@@ -179,7 +179,7 @@ public partial class MainWindow : Window
         // Only columns 0 and 2 receive children.
         var pinPortGrid = new Grid
         {
-            ColumnDefinitions = new ColumnDefinitions("*,8,Auto,*,8,Auto"),
+            ColumnDefinitions = new ColumnDefinitions("*,8,Auto"),
             Margin = new Thickness(0, 4, 0, 0),
         };
         pinPortGrid.Children.Add(new StackPanel

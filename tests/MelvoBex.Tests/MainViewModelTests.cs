@@ -33,6 +33,12 @@ public sealed class MainViewModelTests
     public void Settings_FallBackOnBadPortAndEmptyAlias_AndAreSaved()
     {
         using var vm = StartViewModel(_root, _port);
+        // While typing, the fields stay as typed; the next command normalizes them.
+        vm.Alias = "Büro ";
+        vm.Pin = "";
+        vm.Port = "";
+        Assert.Equal(("Büro ", "", ""), (vm.Alias, vm.Pin, vm.Port));
+
         vm.Alias = " ";
         vm.Port = "70000";
         vm.NewPinCommand.Execute(null);
@@ -62,6 +68,12 @@ public sealed class MainViewModelTests
 
         vm.StartReceiveCommand.Execute(null);
         Assert.True(vm.IsReceiving);
+        // The tray's "Empfang starten" while receiving leaves no listener that Stop cannot reach.
+        vm.StartReceiveCommand.Execute(null);
+        Assert.True(vm.IsReceiving);
+        vm.StopReceiveCommand.Execute(null);
+        busy.Start();
+        busy.Stop();
     }
 
     [AvaloniaFact]

@@ -1,7 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
+using MelvoBex.Services;
 using MelvoBex.ViewModels;
 using MelvoBex.Views;
 using static MelvoBex.Tests.TestEnv;
@@ -67,6 +70,22 @@ public sealed class MainWindowTests
         Click(window, thumbs[0]);
         await WaitUntil(() => Opened().Length == 2);
         Assert.Equal(Path.Combine(folder, "foto_03.png"), Opened()[1]);
+    }
+
+    [AvaloniaFact]
+    public void Toast_StaysInsideTheWorkingArea_At200Percent()
+    {
+        var owner = new Window();
+        owner.Show();
+        owner.SetRenderScaling(2);
+        Window? toast = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => toast ??= w);
+        ToastHelper.Show(owner, "Empfangen: 261214_Bau · 1 Dateien");
+        Dispatcher.UIThread.RunJobs();
+
+        var area = owner.Screens!.ScreenFromWindow(owner)!.WorkingArea;
+        Assert.True(toast!.Position.X + toast.Width * 2 <= area.Right);
+        Assert.True(toast.Position.Y + toast.Height * 2 <= area.Bottom);
     }
 
     [AvaloniaFact]

@@ -79,7 +79,7 @@ public sealed class MainViewModelTests
     [AvaloniaFact]
     public async Task Upload_IsFiled_ListedInHistoryAndCalendar_AndTheProgressEnds()
     {
-        File.Delete(Path.Combine(Root, "data", "MelvoBex", "receive-history.json"));
+        DeleteHistory();
         using var vm = StartViewModel(_root, _port);
         var today = LocalCatalog.DateToYymmdd(DateTime.Today);
 
@@ -153,7 +153,7 @@ public sealed class MainViewModelTests
     [AvaloniaFact]
     public async Task History_KeepsTheNewest80_AndOpensTheRecordsFolder()
     {
-        File.Delete(Path.Combine(Root, "data", "MelvoBex", "receive-history.json"));
+        DeleteHistory();
         for (var i = 1; i <= 81; i++)
             ReceiveHistoryStore.Add(new ReceiveRecord { Folder = "Upload " + i, Path = _root });
         var history = ReceiveHistoryStore.Load();

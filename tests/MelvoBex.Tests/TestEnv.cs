@@ -48,6 +48,13 @@ public static class TestEnv
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
+    /// <summary>Removes the receive history, which may not exist yet when a test runs first.</summary>
+    public static void DeleteHistory()
+    {
+        var dir = Path.Combine(Root, "data", "MelvoBex");
+        if (Directory.Exists(dir)) File.Delete(Path.Combine(dir, "receive-history.json"));
+    }
+
     public static string NewFolder() => Directory.CreateTempSubdirectory("melvobex-root-").FullName;
 
     /// <summary>Creates dir (relative to root) with the given photo files, as real PNGs.</summary>

@@ -13,7 +13,7 @@ namespace MelvoBex.Views;
 /// <summary>
 /// Item templates of the calendar, the object lists, the thumbnail strip and the receive history.
 /// Item controls have the item as data context, so window commands are bound through
-/// "DataContext.…" with the window as source, as in MainWindow.5.
+/// "DataContext.…" with the window as source, as in the entry card.
 /// </summary>
 public partial class MainWindow : Window
 {

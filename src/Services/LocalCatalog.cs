@@ -192,7 +192,7 @@ public sealed class LocalCatalog
                     Path = objDir,
                     PhotoCount = CountImages(objDir),
                     Source = "day",
-                    PreviewPaths = ThumbnailHelper.FindPhotos(objDir, 80),
+                    PreviewPaths = ThumbnailHelper.FindPhotos(objDir, ObjectEntry.MaxPreviewPaths),
                     PreviewPath = ThumbnailHelper.FindFirstPhoto(objDir)
                 };
             }
@@ -226,7 +226,7 @@ public sealed class LocalCatalog
                         Path = objDir,
                         PhotoCount = CountImages(objDir),
                         Source = "archive",
-                        PreviewPaths = ThumbnailHelper.FindPhotos(objDir, 80),
+                        PreviewPaths = ThumbnailHelper.FindPhotos(objDir, ObjectEntry.MaxPreviewPaths),
                         PreviewPath = ThumbnailHelper.FindFirstPhoto(objDir)
                     };
                 }

@@ -12,7 +12,7 @@ public static class SelfTestService
     {
         var sb = new StringBuilder();
         sb.AppendLine($"Selbsttest · {DateTime.Now:HH:mm:ss}");
-        sb.AppendLine($"Alias: {alias} · Port HTTP {httpPort} / UDP 18766");
+        sb.AppendLine($"Alias: {alias} · Port HTTP {httpPort} / UDP {DiscoveryService.UdpPort}");
 
         var ips = DiscoveryService.LocalIpv4Addresses();
         sb.AppendLine("IPs: " + string.Join(", ", ips));
@@ -35,7 +35,7 @@ public static class SelfTestService
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
             http.DefaultRequestHeaders.TryAddWithoutValidation("X-TalteTro-Pin", pin);
-            var url = $"http://127.0.0.1:{httpPort}/taltetro-sync/v1/info";
+            var url = $"http://127.0.0.1:{httpPort}{HttpReceiveServer.ApiPrefix}/info";
             var res = await http.GetAsync(url, ct);
             var body = await res.Content.ReadAsStringAsync(ct);
             sb.AppendLine(res.IsSuccessStatusCode
@@ -59,7 +59,7 @@ public static class SelfTestService
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(4) };
                 http.DefaultRequestHeaders.TryAddWithoutValidation("X-TalteTro-Pin", pin);
-                var url = $"http://{lan}:{httpPort}/taltetro-sync/v1/info";
+                var url = $"http://{lan}:{httpPort}{HttpReceiveServer.ApiPrefix}/info";
                 var res = await http.GetAsync(url, ct);
                 // In the LAN probe a 401 also counts as reachable, since only connectivity is
                 // being tested.

@@ -227,7 +227,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                     }
                 }));
             _http.Start();
-            FirewallHelper.EnsureAllowRules(_config.Port, 18766,
+            FirewallHelper.EnsureAllowRules(_config.Port, DiscoveryService.UdpPort,
                 msg => Dispatcher.UIThread.Post(() => AppendLog(msg)));
             _discovery = new DiscoveryService(() => _config.Alias, () => _config.Port,
                 msg => Dispatcher.UIThread.Post(() => AppendLog(msg)));

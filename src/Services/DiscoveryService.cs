@@ -51,12 +51,12 @@ public sealed class DiscoveryService : IDisposable
 
     public void Stop()
     {
-        var was = _udp != null;
+        var wasRunning = _udp != null;
         try { _cts?.Cancel(); } catch { /* ignore */ }
         _udp?.Dispose();
         _udp = null;
         _cts = null;
-        if (was)
+        if (wasRunning)
             _log("Suche gestoppt");
     }
 

@@ -63,13 +63,13 @@ public sealed class HttpReceiveServer : IDisposable
 
     public void Stop()
     {
-        var was = _listener != null;
+        var wasRunning = _listener != null;
         try { _cts?.Cancel(); } catch { /* ignore */ }
         try { _listener?.Stop(); } catch { /* ignore */ }
         _listener = null;
         _cts = null;
         _loop = null;
-        if (was)
+        if (wasRunning)
             _log("Server gestoppt");
     }
 

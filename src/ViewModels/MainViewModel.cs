@@ -139,8 +139,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         ApplyConfigFromUi();
         _config.Save();
         StopReceive();
-        if (GetMainWindow() is MainWindow mw2)
-            mw2.ForceClose();
+        if (GetMainWindow() is MainWindow mainWindow)
+            mainWindow.ForceClose();
         if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.Shutdown();
     }

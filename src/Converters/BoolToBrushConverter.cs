@@ -30,8 +30,7 @@ public sealed class BoolToBrushConverter : AvaloniaObject, IValueConverter
     public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
     {
         // Null or non-bool values count as false and yield FalseBrush.
-        var b = value is bool flag && flag;
-        return b ? TrueBrush : FalseBrush;
+        return value is true ? TrueBrush : FalseBrush;
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)

@@ -468,8 +468,7 @@ public sealed class HttpReceiveServer : IDisposable
                 if (n <= 0)
                     break;
                 ms.WriteByte(buf[0]);
-                var want = endMark[match];
-                if (buf[0] == want)
+                if (buf[0] == endMark[match])
                     match++;
                 else
                     match = buf[0] == endMark[0] ? 1 : 0;

@@ -308,7 +308,7 @@ public sealed class LocalCatalog
     private static string ReadTitle(string folder, string fallback)
     {
         var meta = ReadMeta(folder);
-        if (!string.IsNullOrEmpty(meta.Title)) return meta.Title!;
+        if (!string.IsNullOrEmpty(meta.Title)) return meta.Title;
 
         return fallback;
     }

@@ -26,7 +26,7 @@ public static class ToastHelper
                     Topmost = true,
                     Width = 380,
                     Height = 84,
-                    Background = new SolidColorBrush(Avalonia.Media.Color.Parse("#0F172A"))
+                    Background = new SolidColorBrush(Color.Parse("#0F172A"))
                 };
 
                 toast.Content = new Border

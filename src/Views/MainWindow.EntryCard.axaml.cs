@@ -18,10 +18,6 @@ namespace MelvoBex.Views
         /// </summary>
         private Control BuildEntryCard()
         {
-            // Returns null when the key is missing or the resource is not a brush, leaving that
-            // property at its default instead of throwing.
-            IBrush? Resource(string key) => this.FindResource(key) as IBrush;
-
             var card = new Border
             {
                 Padding = new Thickness(14, 12, 14, 12),

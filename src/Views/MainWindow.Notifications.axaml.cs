@@ -15,6 +15,6 @@ namespace MelvoBex.Views;
 public partial class MainWindow : Window
 {
     // Gesehene Import-Benachrichtigungen (in-memory, ueberlebt Zustandswechsel)
-    private readonly System.Collections.Generic.HashSet<string> _seenNotifications =
+    private readonly HashSet<string> _seenNotifications =
         new(StringComparer.OrdinalIgnoreCase);
 }
